@@ -1,0 +1,35 @@
+using Microsoft.Win32;
+using System.Diagnostics.CodeAnalysis;
+using System.Linq.Expressions;
+using System.Net.NetworkInformation;
+using System.Security.AccessControl;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Principal;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
+using static ValreVio.Agent.DeploymentWorker.WindowsBindings;
+namespace ValreVio.Agent.DeploymentWorker;
+
+/// <summary>
+/// Deployment logic reads server state only through these members, so another implementation can
+/// supply the same facts without touching the live server.
+/// </summary>
+internal interface IServerFacts
+{
+    IReadOnlyList<HttpSysBinding> HttpSysBindings();
+    IReadOnlyList<RemoteDesktopListener> RemoteDesktopListeners();
+    IReadOnlyList<IisHttpsBinding> IisBindings();
+    IReadOnlyList<WinRmListener> WinRmListeners();
+    bool ServiceInstalled(string name);
+    /// <summary>
+    /// The start value is nullable, so callers must handle its absence rather than assume every
+    /// service reports one.
+    /// </summary>
+    int? ServiceStart(string name);
+    bool RemoteDesktopEnabled();
+    CertificateFacts Certificate(string store, string thumbprint);
+    CertificateFacts RemoteDesktopSelfSigned();
+}
