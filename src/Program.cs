@@ -33,3 +33,13 @@ internal interface IServerFacts
     CertificateFacts Certificate(string store, string thumbprint);
     CertificateFacts RemoteDesktopSelfSigned();
 }
+
+internal static class Program
+{
+    // Writes what this computer offers over TLS as JSON to standard output.
+    private static void Main()
+    {
+        using var output = Console.OpenStandardOutput();
+        ServerDetection.Write(output, new LiveServerFacts());
+    }
+}
