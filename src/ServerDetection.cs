@@ -93,7 +93,7 @@ internal static class ServerDetection
             Remember(candidate, ref t);
         }
 
-        foreach (var binding in facts.HttpSysBindings())
+        foreach (var binding in facts.HttpSysBindings() ?? Array.Empty<WindowsBindings.HttpSysBinding>())
         {
             // Certificate Central Store bindings and bindings with no hash name no certificate
             // here, so they give no candidate at all. IIS bindings in that state still get one,

@@ -12,10 +12,11 @@ public class DetectionRuleTests
     {
         public List<IisHttpsBinding> Iis { get; init; } = new();
         public List<HttpSysBinding> HttpSys { get; } = new();
+        public bool HttpSysUnknown { get; init; }
         public Dictionary<string, int> Services { get; } = new();
         public List<CertificateFacts> Certificates { get; } = new();
 
-        public IReadOnlyList<HttpSysBinding> HttpSysBindings() => HttpSys;
+        public IReadOnlyList<HttpSysBinding> HttpSysBindings() => HttpSysUnknown ? null! : HttpSys;
         public IReadOnlyList<RemoteDesktopListener> RemoteDesktopListeners() => [];
         public IReadOnlyList<IisHttpsBinding> IisBindings() => Iis;
         public IReadOnlyList<WinRmListener> WinRmListeners() => [];
@@ -72,6 +73,12 @@ public class DetectionRuleTests
             "rd-gateway http.sys 0.0.0.0:443 | The certificate is not in LocalMachine\\My.",
             "rras-sstp http.sys [::]:443 | The certificate is not in LocalMachine\\My.",
         }, Detect(facts));
+
+        // http.sys bindings that are unknown give none, and the IIS sites are still listed.
+        Assert.Equal(new[]
+        {
+            "iis iis site site *:443:host | No certificate is bound; the binding may use the IIS Central Certificate Store.",
+        }, Detect(new Facts { HttpSysUnknown = true, Iis = [new("site", "*:443:host", "host", 443, null, "My")] }));
     }
 
     // A valid host wins; else up to 32 of the certificate's valid names, lowercased, each once.
