@@ -39,7 +39,7 @@ internal static class ServerDetection
     // Detection only reads through facts and builds its answer from that input.
     internal static ServerDetectionResult Detect(IServerFacts facts, DateTime now)
     {
-        var t = (result: new ServerDetectionResult { DetectedAt = Seconds(now) },
+        var state = (result: new ServerDetectionResult { DetectedAt = Seconds(now) },
             seen: new HashSet<string>(StringComparer.OrdinalIgnoreCase));
 
         // Detect treats a null answer from IisBindings as no bindings.
@@ -67,13 +67,13 @@ internal static class ServerDetection
                 candidate.ServerNames.Add(binding.Host.ToLowerInvariant());
             }
 
-            Remember(candidate, ref t);
+            Remember(candidate, ref state);
         }
 
         // The roles behind the bindings below: Routing and Remote Access serves
         // SSTP and DirectAccess, and the TSGateway service Remote Desktop Gateway.
         var rrasDisabled = facts.ServiceStart("RemoteAccess") == 4;
-        var rdcsInstalled = facts.ServiceInstalled("TSGateway");
+        var rdGatewayInstalled = facts.ServiceInstalled("TSGateway");
 
         // WinRM keeps the listener certificate in its own configuration.
         var winrmListeners = facts.WinRmListeners();
@@ -90,7 +90,7 @@ internal static class ServerDetection
                 candidate.Notes.Add("The listener uses port " + listener.Port + ".");
             }
 
-            Remember(candidate, ref t);
+            Remember(candidate, ref state);
         }
 
         foreach (var binding in facts.HttpSysBindings() ?? Array.Empty<WindowsBindings.HttpSysBinding>())
@@ -120,7 +120,7 @@ internal static class ServerDetection
                         "Routing and Remote Access is disabled on this computer.");
                 }
 
-                Remember(candidate, ref t);
+                Remember(candidate, ref state);
             }
             else if (binding.AppId == IpHttpsAppId)
             {
@@ -134,7 +134,7 @@ internal static class ServerDetection
                         "Routing and Remote Access is disabled on this computer.");
                 }
 
-                Remember(candidate, ref t);
+                Remember(candidate, ref state);
             }
             else if (binding.AppId == WinRmAppId)
             {
@@ -148,13 +148,13 @@ internal static class ServerDetection
 
                 var candidate = New("winrm", source, "winrm-https");
                 Describe(facts, candidate, store, thumbprint, host);
-                Remember(candidate, ref t);
+                Remember(candidate, ref state);
             }
 
             // An IP binding on port 443 that is neither SSTP nor IP-HTTPS, on a
             // computer with the TSGateway service installed, is taken for
             // Remote Desktop Gateway.
-            if (rdcsInstalled && binding.Kind == "ip" && binding.Endpoint.EndsWith(":443", StringComparison.Ordinal)
+            if (rdGatewayInstalled && binding.Kind == "ip" && binding.Endpoint.EndsWith(":443", StringComparison.Ordinal)
                 && binding.AppId != SstpAppId && binding.AppId != IpHttpsAppId)
             {
                 var candidate = New(
@@ -163,7 +163,7 @@ internal static class ServerDetection
                     "rd-gateway");
                 // No host is passed, so the names come from the certificate.
                 Describe(facts, candidate, store, thumbprint, "");
-                Remember(candidate, ref t);
+                Remember(candidate, ref state);
             }
         }
 
@@ -223,10 +223,10 @@ internal static class ServerDetection
                     "Remote Desktop connections are turned off on this computer.");
             }
 
-            Remember(candidate, ref t);
+            Remember(candidate, ref state);
         }
 
-        return t.result;
+        return state.result;
     }
 
     /// <summary>
@@ -450,7 +450,7 @@ internal sealed class LiveServerFacts : IServerFacts
         var value = server?.GetValue("fDenyTSConnections");
         // Only a DWORD of exactly 1 denies connections. A missing value, or any other value or
         // type, counts as enabled.
-        return !(value is int count && count == 1);
+        return !(value is int deny && deny == 1);
     }
 
     public CertificateFacts? Certificate(string store, string thumbprint)
