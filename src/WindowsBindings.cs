@@ -9,7 +9,7 @@ namespace ValreVio.Agent.DeploymentWorker
         internal const string HttpSysParameters = @"SYSTEM\CurrentControlSet\Services\HTTP\Parameters";
         internal const string RemoteDesktopStations = @"SYSTEM\CurrentControlSet\Control\Terminal Server\WinStations";
 
-        internal static readonly (string Kind, string Endpoint)[] HttpSysBindingKeys =
+        internal static readonly (string Kind, string Path)[] HttpSysBindingKeys =
         {
             ("ip", @"SYSTEM\CurrentControlSet\Services\HTTP\Parameters\SslBindingInfo"),
             ("sni", @"SYSTEM\CurrentControlSet\Services\HTTP\Parameters\SslSniBindingInfo"),
