@@ -1,15 +1,3 @@
-using Microsoft.Win32;
-using System.Diagnostics.CodeAnalysis;
-using System.Linq.Expressions;
-using System.Net.NetworkInformation;
-using System.Security.AccessControl;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Principal;
-using System.Runtime.CompilerServices;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Text.Json.Serialization;
 using static ValreVio.Agent.DeploymentWorker.WindowsBindings;
 namespace ValreVio.Agent.DeploymentWorker;
 
